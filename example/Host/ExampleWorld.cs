@@ -2,12 +2,17 @@
 // a level of three rooms, built on the stand-ins the way the game would have them.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using BepInEx;
 using Photon.Pun;
+using Photon.Realtime;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using Debug = UnityEngine.Debug;
 using Object = UnityEngine.Object;
 
 namespace ExampleHost
@@ -33,6 +38,8 @@ namespace ExampleHost
         private static Material s_Smoke;
         private static GameObject s_Avatar;
         private static GameObject s_Orb;
+        private static readonly Stopwatch s_Clock = Stopwatch.StartNew();
+        private static long s_Frames;
 
         public static bool Multiplayer { get; private set; }
         public static GameObject PluginHost { get; private set; }
@@ -89,6 +96,43 @@ namespace ExampleHost
         public static void Run(float seconds)
         {
             for (float t = 0f; t < seconds; t += FrameTime) EngineHost.RunFrame(FrameTime);
+        }
+
+        /// <summary>Runs one frame, then waits until the clock has caught up, so processes that
+        /// share a room run at the same pace.</summary>
+        public static void RunPaced()
+        {
+            EngineHost.RunFrame(FrameTime);
+            s_Frames++;
+            int ahead = (int)(s_Frames * FrameTime * 1000f - s_Clock.ElapsedMilliseconds);
+            if (ahead > 0) Thread.Sleep(ahead);
+        }
+
+        /// <summary>The first process hosts the room relay on 127.0.0.1; the others join it at the
+        /// address they are given. Returns once in the room, with the local avatar spawned.</summary>
+        public static bool JoinRoom(int hostPort, string address)
+        {
+            if (hostPort > 0)
+            {
+                RoomRelay.Start(hostPort);
+                address = "127.0.0.1:" + hostPort;
+            }
+            string[] parts = address.Split(':');
+            PhotonNetwork.PhotonServerSettings.AppSettings.Server = parts[0];
+            PhotonNetwork.PhotonServerSettings.AppSettings.Port = int.Parse(parts[1], CultureInfo.InvariantCulture);
+            PhotonNetwork.ConnectUsingSettings();
+            for (int i = 0; i < 600 && !PhotonNetwork.InRoom; i++) RunPaced();
+            if (!PhotonNetwork.InRoom) return false;
+            if (LevelGenerator.Instance != null) SpawnLocalPlayer();
+            return true;
+        }
+
+        /// <summary>The master closes the room once the expected players are in, as the game does
+        /// when a run leaves the lobby.</summary>
+        public static void CloseRoomWhenFull(int players)
+        {
+            Room room = PhotonNetwork.CurrentRoom;
+            if (PhotonNetwork.IsMasterClient && room != null && room.IsOpen && room.Players.Count >= players) room.IsOpen = false;
         }
 
         public static void ShowMainMenu() => SceneManager.LoadScene(MenuScene);
@@ -154,7 +198,7 @@ namespace ExampleHost
             hurt.enemyDamage = 5;
             hurt.enemyDamageCooldown = 1f;
             tumble.gameObject.AddComponent<PlayerTumble>().hurtCollider = hurt;
-            Child("Grabber", s_Avatar.transform, new Vector3(0f, 1.2f, 0.3f)).gameObject.AddComponent<PhysGrabber>();
+            s_Avatar.AddComponent<PhysGrabber>();
             Transform eye = Child("Camera", s_Avatar.transform, new Vector3(0f, 1.6f, 0f));
             eye.gameObject.AddComponent<Camera>();
             eye.gameObject.tag = "MainCamera";
@@ -304,7 +348,8 @@ namespace ExampleHost
 
             Level.Cart = BuildCart(level.transform);
             level.AddComponent<LevelGenerator>();
-            Level.Player = SpawnLocalPlayer();
+            // In multiplayer the avatar waits for the room, which hands out its network id.
+            if (!Multiplayer || PhotonNetwork.InRoom) SpawnLocalPlayer();
         }
 
         private static PhysGrabCart BuildCart(Transform parent)
@@ -319,7 +364,9 @@ namespace ExampleHost
             rb.mass = 4f;
             rb.linearDamping = 0.5f;
             rb.angularDamping = 2f;
-            cart.gameObject.AddComponent<PhotonView>().ViewID = 2;
+            PhotonView view = cart.gameObject.AddComponent<PhotonView>();
+            view.ViewID = 2;
+            view.ObservedComponents = new List<Component> { cart.gameObject.AddComponent<PhotonTransformView>() };
             cart.gameObject.AddComponent<PhysGrabObject>();
             PhysGrabCart grabCart = cart.gameObject.AddComponent<PhysGrabCart>();
             grabCart.handlePoint = Child("Handle", cart, new Vector3(0f, 0.9f, -1f));
@@ -328,7 +375,7 @@ namespace ExampleHost
             return grabCart;
         }
 
-        private static PlayerAvatar SpawnLocalPlayer()
+        public static void SpawnLocalPlayer()
         {
             Vector3 start = PlayerStart;
             GameObject avatar;
@@ -340,7 +387,7 @@ namespace ExampleHost
             }
             else avatar = Object.Instantiate(s_Avatar, start, Quaternion.identity);
             CameraUtils.Instance.MainCamera = avatar.GetComponentInChildren<Camera>();
-            return avatar.GetComponent<PlayerAvatar>();
+            Level.Player = avatar.GetComponent<PlayerAvatar>();
         }
     }
 }

@@ -101,6 +101,7 @@ public class PhysGrabber : MonoBehaviour
     public PhysGrabObject grabbedPhysGrabObject;
     private int releasedViewID;
     private float releasedUntil;
+    private Vector3 sentPuller;
 
     private void Awake()
     {
@@ -110,30 +111,62 @@ public class PhysGrabber : MonoBehaviour
 
     public bool IsLocal => !SemiFunc.IsMultiplayer() || (photonView != null && photonView.IsMine);
 
-    /// <summary>The player's grab: holds the object at a world point.</summary>
+    /// <summary>The player's grab: holds the object at a world point. In multiplayer the other
+    /// copies of this player grab too.</summary>
     public bool StartGrab(PhysGrabObject target, Vector3 point)
     {
         if (target == null || target.GrabDisabled || target.dead) return false;
         PhotonView view = target.GetComponent<PhotonView>();
         if (view != null && view.ViewID == releasedViewID && Time.time < releasedUntil) return false;
         ReleaseObject();
-        var grabPoint = new GameObject("Grab Point").transform;
-        grabPoint.SetParent(target.transform, false);
-        grabPoint.position = point;
-        physGrabPoint = grabPoint;
-        physGrabPointPullerPosition = point;
-        grabbedPhysGrabObject = target;
-        target.playerGrabbing.Add(this);
+        Grab(target, point);
+        if (Networked && view != null && view.ViewID != 0) photonView.RPC("GrabRPC", RpcTarget.Others, view.ViewID, point);
         return true;
     }
 
     public void ReleaseObject()
+    {
+        bool held = grabbedPhysGrabObject != null;
+        Drop();
+        if (held && Networked) photonView.RPC("ReleaseRPC", RpcTarget.Others);
+    }
+
+    private void Drop()
     {
         if (grabbedPhysGrabObject != null) grabbedPhysGrabObject.playerGrabbing.Remove(this);
         if (physGrabPoint != null) Destroy(physGrabPoint.gameObject);
         grabbedPhysGrabObject = null;
         physGrabPoint = null;
     }
+
+    private bool Networked => SemiFunc.IsMultiplayer() && photonView != null && photonView.IsMine;
+
+    private void Grab(PhysGrabObject target, Vector3 point)
+    {
+        Drop();
+        var grabPoint = new GameObject("Grab Point").transform;
+        grabPoint.SetParent(target.transform, false);
+        grabPoint.position = point;
+        physGrabPoint = grabPoint;
+        physGrabPointPullerPosition = point;
+        sentPuller = point;
+        grabbedPhysGrabObject = target;
+        target.playerGrabbing.Add(this);
+    }
+
+    [PunRPC]
+    private void GrabRPC(int viewID, Vector3 point)
+    {
+        PhotonView view = PhotonView.Find(viewID);
+        PhysGrabObject target = view != null ? view.GetComponent<PhysGrabObject>() : null;
+        if (target != null) Grab(target, point);
+    }
+
+    [PunRPC]
+    private void PullRPC(Vector3 puller) => physGrabPointPullerPosition = puller;
+
+    [PunRPC]
+    private void ReleaseRPC() => Drop();
 
     /// <summary>Releases the object with that view and keeps it from being grabbed for a while.</summary>
     public void OverrideGrabRelease(int viewID, float time)
@@ -150,6 +183,12 @@ public class PhysGrabber : MonoBehaviour
         physGrabForcesDisabledTimer = Mathf.Max(0f, physGrabForcesDisabledTimer - Time.deltaTime);
         if (grabbedPhysGrabObject != null && (grabbedPhysGrabObject.dead || !grabbedPhysGrabObject.playerGrabbing.Contains(this)))
             ReleaseObject();
+        // The other copies follow where this player pulls.
+        if (grabbedPhysGrabObject != null && Networked && Vector3.Distance(sentPuller, physGrabPointPullerPosition) > 0.05f)
+        {
+            sentPuller = physGrabPointPullerPosition;
+            photonView.RPC("PullRPC", RpcTarget.Others, sentPuller);
+        }
     }
 }
 

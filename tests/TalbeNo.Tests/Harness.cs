@@ -21,10 +21,10 @@ namespace TalbeNo.Tests
         private readonly StringWriter _log = new StringWriter();
         private readonly TextWriter _console = Console.Out;
 
-        public World(int seed = BusSeed, bool menu = true)
+        public World(int seed = BusSeed, bool menu = true, bool multiplayer = false)
         {
             Console.SetOut(_log);
-            ExampleWorld.Boot(seed, false);
+            ExampleWorld.Boot(seed, multiplayer);
             ExampleWorld.LoadPlugins();
             if (!menu) return;
             ExampleWorld.ShowMainMenu();
