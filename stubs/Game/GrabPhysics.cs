@@ -35,7 +35,6 @@ public class PhysGrabObject : MonoBehaviour
     }
 
     public bool GrabDisabled => Time.time < grabDisabledUntil;
-    public bool EnemyInteracting => Time.time < enemyInteractUntil;
 
     /// <summary>Marks the object as handled by an enemy for a moment.</summary>
     public void EnemyInteractTimeSet() => enemyInteractUntil = Time.time + 1f;

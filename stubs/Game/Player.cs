@@ -51,7 +51,6 @@ public class PlayerVisionTarget : MonoBehaviour
 public class PlayerHealth : MonoBehaviour
 {
     public int health = 100;
-    public int maxHealth = 100;
     private PlayerAvatar playerAvatar;
     private PhotonView photonView;
 

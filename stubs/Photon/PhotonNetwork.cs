@@ -45,7 +45,7 @@ namespace Photon.Pun
 
         public static ServerSettings PhotonServerSettings { get; } = new ServerSettings();
 
-        public static IPunPrefabPool PrefabPool { get; set; } = new DefaultPool();
+        public static IPunPrefabPool PrefabPool { get; set; }
 
         public static bool InRoom => _room != null;
         public static Room CurrentRoom => _room;

@@ -39,13 +39,6 @@ namespace UnityEngine
             return true;
         }
 
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            int count = System.Math.Min(data.Length, m_Data.Length - offsetSamples * channels);
-            if (count < 0) return false;
-            System.Array.Copy(m_Data, offsetSamples * channels, data, 0, count);
-            return true;
-        }
     }
 
     public sealed class AudioSource : Behaviour

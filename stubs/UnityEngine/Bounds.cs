@@ -64,8 +64,6 @@ namespace UnityEngine
             _extents += new Vector3(half, half, half);
         }
 
-        public void Expand(Vector3 amount) => _extents += amount * 0.5f;
-
         // Touching boxes count as intersecting.
         public bool Intersects(Bounds bounds)
         {
@@ -74,25 +72,6 @@ namespace UnityEngine
                 && aMin.y <= bMax.y && aMax.y >= bMin.y
                 && aMin.z <= bMax.z && aMax.z >= bMin.z;
         }
-
-        public bool Contains(Vector3 point)
-        {
-            Vector3 lo = min, hi = max;
-            return point.x >= lo.x && point.x <= hi.x
-                && point.y >= lo.y && point.y <= hi.y
-                && point.z >= lo.z && point.z <= hi.z;
-        }
-
-        public Vector3 ClosestPoint(Vector3 point)
-        {
-            Vector3 lo = min, hi = max;
-            return new Vector3(
-                Mathf.Clamp(point.x, lo.x, hi.x),
-                Mathf.Clamp(point.y, lo.y, hi.y),
-                Mathf.Clamp(point.z, lo.z, hi.z));
-        }
-
-        public float SqrDistance(Vector3 point) => (ClosestPoint(point) - point).sqrMagnitude;
 
         public override string ToString() =>
             string.Format(CultureInfo.InvariantCulture, "Center: {0}, Extents: {1}", _center, _extents);

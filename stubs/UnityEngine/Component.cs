@@ -68,7 +68,6 @@ namespace UnityEngine
         [NonSerialized] internal readonly int m_Sequence = EngineCore.NextSequence();
 
         public Coroutine StartCoroutine(IEnumerator routine) => EngineCore.StartCoroutine(this, routine);
-        public void StopAllCoroutines() => EngineCore.StopCoroutines(this);
 
         internal override void OnEngineAwake() => EngineCore.Send(this, "Awake");
         internal override void OnEngineEnable() => EngineCore.Send(this, "OnEnable");

@@ -211,7 +211,6 @@ namespace UnityEngine
             Time.s_Time += deltaTime;
             Time.s_DeltaTime = deltaTime;
             Time.s_UnscaledTime += deltaTime;
-            Time.s_UnscaledDeltaTime = deltaTime;
             float step = Time.fixedDeltaTime;
             while (Time.s_FixedTime + step <= Time.s_Time + 1e-5f)
             {
@@ -231,7 +230,6 @@ namespace UnityEngine
             AI.NavMeshAgent.UpdateAgents(deltaTime);
             Broadcast("LateUpdate");
             ProcessDestroys();
-            Time.s_FrameCount++;
         }
 
         // ---- destruction ----
@@ -323,12 +321,6 @@ namespace UnityEngine
             Advance(co);
             if (!co.m_Done) s_Coroutines.Add(co);
             return co;
-        }
-
-        internal static void StopCoroutines(MonoBehaviour owner)
-        {
-            foreach (Coroutine co in s_Coroutines)
-                if (ReferenceEquals(co.m_Owner, owner)) co.m_Done = true;
         }
 
         private static void StepCoroutines()

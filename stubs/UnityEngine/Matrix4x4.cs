@@ -10,48 +10,6 @@ namespace UnityEngine
         public float m20, m21, m22, m23;
         public float m30, m31, m32, m33;
 
-        public float this[int row, int column]
-        {
-            get => Flat(row, column) switch
-            {
-                0 => m00, 1 => m01, 2 => m02, 3 => m03,
-                4 => m10, 5 => m11, 6 => m12, 7 => m13,
-                8 => m20, 9 => m21, 10 => m22, 11 => m23,
-                12 => m30, 13 => m31, 14 => m32, _ => m33,
-            };
-            set
-            {
-                switch (Flat(row, column))
-                {
-                    case 0: m00 = value; break;
-                    case 1: m01 = value; break;
-                    case 2: m02 = value; break;
-                    case 3: m03 = value; break;
-                    case 4: m10 = value; break;
-                    case 5: m11 = value; break;
-                    case 6: m12 = value; break;
-                    case 7: m13 = value; break;
-                    case 8: m20 = value; break;
-                    case 9: m21 = value; break;
-                    case 10: m22 = value; break;
-                    case 11: m23 = value; break;
-                    case 12: m30 = value; break;
-                    case 13: m31 = value; break;
-                    case 14: m32 = value; break;
-                    default: m33 = value; break;
-                }
-            }
-        }
-
-        private static int Flat(int row, int column)
-        {
-            if ((uint)row > 3 || (uint)column > 3)
-                throw new IndexOutOfRangeException("Invalid matrix index");
-            return row * 4 + column;
-        }
-
-        public static Matrix4x4 zero => default;
-
         public static Matrix4x4 identity => new() { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
 
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
@@ -70,28 +28,24 @@ namespace UnityEngine
             };
         }
 
-        public static Matrix4x4 Translate(Vector3 vector) => TRS(vector, Quaternion.identity, Vector3.one);
-
         public static Matrix4x4 Rotate(Quaternion q) => TRS(Vector3.zero, q, Vector3.one);
-
-        public static Matrix4x4 Scale(Vector3 vector) => TRS(Vector3.zero, Quaternion.identity, vector);
 
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
-            Matrix4x4 r = default;
+            float[] x = a.Cells(), y = b.Cells(), r = new float[16];
             for (int i = 0; i < 4; i++)
-            {
                 for (int j = 0; j < 4; j++)
-                    r[i, j] = a[i, 0] * b[0, j] + a[i, 1] * b[1, j] + a[i, 2] * b[2, j] + a[i, 3] * b[3, j];
-            }
-            return r;
+                    r[i * 4 + j] = x[i * 4] * y[j] + x[i * 4 + 1] * y[4 + j] + x[i * 4 + 2] * y[8 + j] + x[i * 4 + 3] * y[12 + j];
+            return new Matrix4x4
+            {
+                m00 = r[0], m01 = r[1], m02 = r[2], m03 = r[3],
+                m10 = r[4], m11 = r[5], m12 = r[6], m13 = r[7],
+                m20 = r[8], m21 = r[9], m22 = r[10], m23 = r[11],
+                m30 = r[12], m31 = r[13], m32 = r[14], m33 = r[15],
+            };
         }
 
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-            return MultiplyPoint3x4(p) / w;
-        }
+        private float[] Cells() => new[] { m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33 };
 
         public Vector3 MultiplyPoint3x4(Vector3 p) => new(
             m00 * p.x + m01 * p.y + m02 * p.z + m03,
@@ -102,20 +56,6 @@ namespace UnityEngine
             m00 * v.x + m01 * v.y + m02 * v.z,
             m10 * v.x + m11 * v.y + m12 * v.z,
             m20 * v.x + m21 * v.y + m22 * v.z);
-
-        public Matrix4x4 transpose
-        {
-            get
-            {
-                Matrix4x4 r = default;
-                for (int i = 0; i < 4; i++)
-                {
-                    for (int j = 0; j < 4; j++)
-                        r[i, j] = this[j, i];
-                }
-                return r;
-            }
-        }
 
         // General inverse by cofactors (in double); a singular matrix gives zero.
         public Matrix4x4 inverse
@@ -143,7 +83,7 @@ namespace UnityEngine
 
                 double det = s0 * c5 - s1 * c4 + s2 * c3 + s3 * c2 - s4 * c1 + s5 * c0;
                 if (det == 0.0)
-                    return zero;
+                    return default;
                 double k = 1.0 / det;
 
                 return new Matrix4x4

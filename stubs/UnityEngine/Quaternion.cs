@@ -68,7 +68,6 @@ namespace UnityEngine
                 }
                 return new Vector3(WrapDegrees(ax), WrapDegrees(ay), WrapDegrees(az));
             }
-            set => this = Euler(value);
         }
 
         private static float WrapDegrees(double radians)
@@ -83,8 +82,6 @@ namespace UnityEngine
 
         public static Quaternion Euler(float x, float y, float z) =>
             AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-
-        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
 
         // Conjugate: rotations here are unit quaternions.
         public static Quaternion Inverse(Quaternion q) => new(-q.x, -q.y, -q.z, q.w);
@@ -216,15 +213,6 @@ namespace UnityEngine
                 wa = MathF.Sin((1f - t) * theta) / sin;
                 wb = MathF.Sin(t * theta) / sin;
             }
-            return new Quaternion(
-                wa * a.x + wb * b.x, wa * a.y + wb * b.y, wa * a.z + wb * b.z, wa * a.w + wb * b.w).normalized;
-        }
-
-        public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            float sign = Dot(a, b) < 0f ? -1f : 1f;
-            float wa = 1f - t, wb = t * sign;
             return new Quaternion(
                 wa * a.x + wb * b.x, wa * a.y + wb * b.y, wa * a.z + wb * b.z, wa * a.w + wb * b.w).normalized;
         }

@@ -41,8 +41,6 @@ namespace UnityEngine
             return -1;
         }
 
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? EngineCore.s_Layers[layer] ?? "" : "";
-
         /// <summary>Unknown names add nothing to the mask.</summary>
         public static int GetMask(params string[] layerNames)
         {

@@ -4,23 +4,18 @@ namespace UnityEngine
 {
     public static class Time
     {
-        internal static float s_Time, s_DeltaTime, s_FixedTime, s_UnscaledTime, s_UnscaledDeltaTime;
-        internal static int s_FrameCount;
+        internal static float s_Time, s_DeltaTime, s_FixedTime, s_UnscaledTime;
         internal static bool s_InFixedStep;
 
         // Inside a fixed step the engine reports the fixed clock, as the real one does.
         public static float time => s_InFixedStep ? s_FixedTime : s_Time;
         public static float deltaTime => s_InFixedStep ? fixedDeltaTime : s_DeltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => s_FixedTime;
         public static float unscaledTime => s_UnscaledTime;
-        public static float unscaledDeltaTime => s_UnscaledDeltaTime;
-        public static int frameCount => s_FrameCount;
 
         internal static void Reset()
         {
-            s_Time = s_DeltaTime = s_FixedTime = s_UnscaledTime = s_UnscaledDeltaTime = 0f;
-            s_FrameCount = 0;
+            s_Time = s_DeltaTime = s_FixedTime = s_UnscaledTime = 0f;
             s_InFixedStep = false;
             fixedDeltaTime = 0.02f;
         }

@@ -102,7 +102,7 @@ namespace TalbeNo.Tests
         {
             using var world = new World();
             GameObject bus = world.StartLevelWithBus();
-            Object.DestroyImmediate(ExampleWorld.Level.Cart.gameObject);
+            World.RemoveCart();
             World.PlaceBus(new Vector3(3f, 0f, 15f), 0f);
             World.PlacePlayer(new Vector3(0f, 0f, 15f), 90f);
             Grabber.grabStrength = 1.2f;
@@ -142,9 +142,8 @@ namespace TalbeNo.Tests
         {
             using var world = new World();
             world.StartLevelWithBus();
-            Object.DestroyImmediate(ExampleWorld.Level.Cart.gameObject);
-            World.PlaceBus(new Vector3(0f, 0f, 7.5f), 0f);
-            World.PlacePlayer(new Vector3(0f, 0f, 13.5f), 180f);
+            World.RemoveCart();
+            World.FaceOff(0f, 7.5f, 13.5f);
             world.RunUntilLog("(player sighted)", 1f);
             Weapon(10);
             world.RunUntilLog("-> Landing (knocked over: weapon hit: Weapon)", 0.2f);
@@ -173,7 +172,7 @@ namespace TalbeNo.Tests
         {
             using var world = new World();
             GameObject bus = world.StartLevelWithBus();
-            Object.DestroyImmediate(ExampleWorld.Level.Cart.gameObject);
+            World.RemoveCart();
             World.PlaceBus(new Vector3(0f, 0f, 15f), 90f);
             world.Run(0.05f);
             GameObject thrown = Object.Instantiate(AssetManager.instance.enemyValuableMedium, new Vector3(-2.5f, 0.8f, 15f), Quaternion.identity);

@@ -3,6 +3,7 @@ using System.IO;
 using ExampleHost;
 using UnityEngine;
 using UnityEngine.AI;
+using Object = UnityEngine.Object;
 using Xunit;
 
 // The engine stand-in is one world per process, so tests run one at a time.
@@ -76,6 +77,15 @@ namespace TalbeNo.Tests
 
         public static void PlacePlayer(Vector3 position, float yaw) =>
             Player.transform.SetPositionAndRotation(position, Quaternion.Euler(0f, yaw, 0f));
+
+        /// <summary>The bus facing +Z and the player ahead of it, facing it.</summary>
+        public static void FaceOff(float x, float busZ, float playerZ)
+        {
+            PlaceBus(new Vector3(x, 0f, busZ), 0f);
+            PlacePlayer(new Vector3(x, 0f, playerZ), 180f);
+        }
+
+        public static void RemoveCart() => Object.DestroyImmediate(ExampleWorld.Level.Cart.gameObject);
 
         public void Dispose()
         {

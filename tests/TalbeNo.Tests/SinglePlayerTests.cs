@@ -9,8 +9,6 @@ namespace TalbeNo.Tests
     /// <summary>Jobs 3 to 8 in a single-player level of the example's world.</summary>
     public class SinglePlayerTests
     {
-        private static void RemoveCart() => Object.DestroyImmediate(ExampleWorld.Level.Cart.gameObject);
-
         private static T Part<T>(string name) where T : Component =>
             World.Bus.GetComponentsInChildren<T>(true).First(c => c.name == name);
 
@@ -63,7 +61,7 @@ namespace TalbeNo.Tests
         {
             using var world = new World();
             GameObject bus = world.StartLevelWithBus();
-            RemoveCart();
+            World.RemoveCart();
             Transform wheel = Part<Transform>("Wheel BL");
             Quaternion rest = wheel.localRotation;
             world.RunUntilLog("[TalbeNo] MOVE moved=", 5f);
@@ -93,9 +91,8 @@ namespace TalbeNo.Tests
         {
             using var world = new World();
             world.StartLevelWithBus();
-            RemoveCart();
-            World.PlaceBus(new Vector3(0f, 0f, 7.5f), 0f);
-            World.PlacePlayer(new Vector3(0f, 0f, 13.5f), 180f);
+            World.RemoveCart();
+            World.FaceOff(0f, 7.5f, 13.5f);
             world.RunUntilLog("(player sighted)", 1f);
             Light headlight = Part<Light>("Headlight");
             Assert.True(headlight.enabled);
@@ -114,9 +111,8 @@ namespace TalbeNo.Tests
         {
             using var world = new World();
             world.StartLevelWithBus();
-            RemoveCart();
-            World.PlaceBus(new Vector3(3f, 0f, 12f), 0f);
-            World.PlacePlayer(new Vector3(3f, 0f, 18f), 180f);
+            World.RemoveCart();
+            World.FaceOff(3f, 12f, 18f);
             world.RunUntilLog("-> Stunned (wall impact: Wall)", 4f);
             float stunnedAt = Time.time;
             Assert.Contains(Object.FindObjectsByType<AudioSource>(FindObjectsInactive.Exclude, FindObjectsSortMode.None),
@@ -133,13 +129,12 @@ namespace TalbeNo.Tests
         {
             using var world = new World();
             world.StartLevelWithBus();
-            RemoveCart();
+            World.RemoveCart();
             // The hall's floor now ends at z = 14; the walkable surface still goes on.
             BoxCollider floor = GameObject.Find("Module - Hall").transform.Find("Floor").GetComponent<BoxCollider>();
             floor.size = new Vector3(12f, 0.5f, 8f);
             floor.transform.position = new Vector3(0f, -0.25f, 10f);
-            World.PlaceBus(new Vector3(0f, 0f, 7.5f), 0f);
-            World.PlacePlayer(new Vector3(0f, 0f, 12.5f), 180f);
+            World.FaceOff(0f, 7.5f, 12.5f);
             world.RunUntilLog("-> Recovering (braked at floor edge)", 4f);
             Assert.DoesNotContain("Stunned", world.Log);
             Assert.True(World.Bus.transform.position.z + 1.125f <= 14.1f);
@@ -153,8 +148,7 @@ namespace TalbeNo.Tests
             PhysGrabCart cart = ExampleWorld.Level.Cart;
             cart.isSmallCart = true;
             cart.transform.SetPositionAndRotation(new Vector3(0f, 0f, 12f), Quaternion.identity);
-            World.PlaceBus(new Vector3(0f, 0f, 7.5f), 0f);
-            World.PlacePlayer(new Vector3(0f, 0f, 15f), 180f);
+            World.FaceOff(0f, 7.5f, 15f);
             world.RunUntilLog("-> Recovering (charge stopped by C.A.R.T.)", 4f);
             Assert.True(cart.GetComponent<Rigidbody>().linearVelocity.z > 1f);
             Assert.DoesNotContain("Stunned", world.Log);
@@ -165,7 +159,7 @@ namespace TalbeNo.Tests
         {
             using var world = new World();
             world.StartLevelWithBus();
-            RemoveCart();
+            World.RemoveCart();
             World.PlaceBus(new Vector3(0f, 0f, 12f), 0f);
             EnemyDirector.instance.SetInvestigate(new Vector3(3f, 0f, 17f), 5f);
             world.RunUntilLog("(heard a loud noise)", 0.1f);
@@ -184,7 +178,7 @@ namespace TalbeNo.Tests
         {
             using var world = new World();
             world.StartLevelWithBus();
-            RemoveCart();
+            World.RemoveCart();
             World.PlaceBus(new Vector3(4f, 0f, 8f), 0f);
             world.Run(0.05f);
             EnemyDirector.instance.SetInvestigate(new Vector3(x, 0f, z), radius);
@@ -197,7 +191,7 @@ namespace TalbeNo.Tests
         {
             using var world = new World();
             world.StartLevelWithBus();
-            RemoveCart();
+            World.RemoveCart();
             Rigidbody door = ExampleWorld.Level.Door;
             Collider panel = door.GetComponent<Collider>();
             Collider hull = World.Bus.GetComponent<BoxCollider>();

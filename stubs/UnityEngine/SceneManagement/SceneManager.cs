@@ -21,16 +21,7 @@ namespace UnityEngine.SceneManagement
         public int handle => m_Handle;
         public string name => SceneManager.s_Loaded.TryGetValue(m_Handle, out string n) ? n : null;
         public int buildIndex => SceneManager.s_BuildScenes.IndexOf(name ?? "");
-        public bool isLoaded => IsValid();
         public bool IsValid() => SceneManager.s_Loaded.ContainsKey(m_Handle);
-
-        public GameObject[] GetRootGameObjects()
-        {
-            var roots = new List<GameObject>();
-            foreach (GameObject go in EngineCore.SceneObjects())
-                if (go.transform.parent == null && go.m_SceneHandle == m_Handle) roots.Add(go);
-            return roots.ToArray();
-        }
 
         public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
         public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
