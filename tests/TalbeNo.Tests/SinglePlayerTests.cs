@@ -73,6 +73,23 @@ namespace TalbeNo.Tests
         }
 
         [Fact]
+        public void StuckBusPicksAnotherPatrolTarget()
+        {
+            using var world = new World();
+            GameObject bus = world.StartLevelWithBus();
+            World.RemoveCart();
+            world.RunUntilLog("[TalbeNo] MOVE moved=", 5f);
+            NavMeshAgent agent = bus.GetComponent<NavMeshAgent>();
+            // Something holds the bus where it is: it makes no progress toward its target.
+            agent.isStopped = true;
+            float remaining = agent.remainingDistance;
+            // Progress is checked every 1.5 s; each check without any picks a new random target.
+            world.Run(6.1f);
+            Assert.True(agent.hasPath);
+            Assert.NotEqual(remaining, agent.remainingDistance, 2);
+        }
+
+        [Fact]
         public void BusOffTheNavmeshWarpsBackToItsSpawn()
         {
             using var world = new World();
