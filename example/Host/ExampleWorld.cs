@@ -136,6 +136,17 @@ namespace ExampleHost
 
         public static void ShowMainMenu() => SceneManager.LoadScene(MenuScene);
 
+        /// <summary>What the game does from launch to a run: the mod loader loads the plug-ins, the
+        /// main menu shows for a moment, then the run's first level loads.</summary>
+        public static void StartRun(int seed, bool multiplayer)
+        {
+            Boot(seed, multiplayer);
+            LoadPlugins();
+            ShowMainMenu();
+            Run(1.5f);
+            StartLevel();
+        }
+
         public static void StartLevel() => SceneManager.LoadScene(LevelScene);
 
         // ---- assets ----
@@ -200,7 +211,6 @@ namespace ExampleHost
             s_Avatar.AddComponent<PhysGrabber>();
             Transform eye = Child("Camera", s_Avatar.transform, new Vector3(0f, 1.6f, 0f));
             eye.gameObject.AddComponent<Camera>();
-            eye.gameObject.tag = "MainCamera";
             s_Avatar.AddComponent<PlayerAvatar>();
             EngineHost.RegisterResource("PlayerAvatar", s_Avatar);
         }

@@ -32,11 +32,7 @@ namespace ExampleHost
                 }
             }
             bool multiplayer = hostPort > 0 || join != null;
-            ExampleWorld.Boot(seed, multiplayer);
-            ExampleWorld.LoadPlugins();
-            ExampleWorld.ShowMainMenu();
-            ExampleWorld.Run(1.5f);
-            ExampleWorld.StartLevel();
+            ExampleWorld.StartRun(seed, multiplayer);
             if (multiplayer && !ExampleWorld.JoinRoom(hostPort, join))
             {
                 Console.Error.WriteLine("could not join the room");

@@ -21,7 +21,7 @@ public class GameManager : MonoBehaviour
     }
 }
 
-public enum gameState { Load, Start, Main, Outro, EndWait, Death }
+public enum gameState { Load, Main }
 
 public class GameDirector : MonoBehaviour
 {
@@ -72,7 +72,7 @@ public class RunManager : MonoBehaviour
 
 public class LevelGenerator : MonoBehaviour
 {
-    public enum LevelState { Start, Load, Generate, Done }
+    public enum LevelState { Load, Generate, Done }
 
     public static LevelGenerator Instance;
     public Level Level;

@@ -24,9 +24,6 @@ namespace Photon.Pun
         public virtual void OnEnable() => PhotonNetwork.AddCallbackTarget(this);
         public virtual void OnDisable() => PhotonNetwork.RemoveCallbackTarget(this);
 
-        public virtual void OnJoinedRoom() { }
-        public virtual void OnPlayerEnteredRoom(Player newPlayer) { }
         public virtual void OnPlayerLeftRoom(Player otherPlayer) { }
-        public virtual void OnMasterClientSwitched(Player newMasterClient) { }
     }
 }

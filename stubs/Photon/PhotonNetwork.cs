@@ -271,7 +271,6 @@ namespace Photon.Pun
                 {
                     var player = new Player((int)m[1], false, (Hashtable)m[2]);
                     _room.Players[player.ActorNumber] = player;
-                    Notify(t => t.OnPlayerEnteredRoom(player));
                     break;
                 }
                 case Wire.PlayerLeft:
@@ -319,21 +318,14 @@ namespace Photon.Pun
             }
             _localPlayer = _room.Players[actor];
             _serverTimeOffset = (int)m[7];
-            Notify(t => t.OnJoinedRoom());
         }
 
         private static void PlayerLeft(int actor, int master)
         {
             if (!_room.Players.TryGetValue(actor, out Player left)) return;
             _room.Players.Remove(actor);
-            bool switched = _room.MasterActor != master;
             _room.MasterActor = master;
             Notify(t => t.OnPlayerLeftRoom(left));
-            if (switched)
-            {
-                Player newMaster = MasterClient;
-                Notify(t => t.OnMasterClientSwitched(newMaster));
-            }
         }
 
         private static Player PlayerOf(int actor) => _room != null && _room.Players.TryGetValue(actor, out Player player) ? player : null;

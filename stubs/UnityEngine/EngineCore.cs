@@ -143,8 +143,6 @@ namespace UnityEngine
             return found;
         }
 
-        internal static bool HasMessage(MonoBehaviour mb, string name) => Message(mb.GetType(), name) != null;
-
         internal static void Send(MonoBehaviour mb, string name)
         {
             MethodInfo method = Message(mb.GetType(), name);

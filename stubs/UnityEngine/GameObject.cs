@@ -45,8 +45,6 @@ namespace UnityEngine
         // Objects of a loaded scene run their messages; assets never do.
         internal bool IsLive => activeInHierarchy && scene.IsValid();
 
-        public bool CompareTag(string value) => tag == value;
-
         public void SetActive(bool value)
         {
             if (m_ActiveSelf == value) return;

@@ -34,7 +34,6 @@ namespace UnityEngine
         public bool isEmitting => m_Emitting;
 
         public void Play() { m_Playing = true; m_Emitting = true; }
-        public void Play(bool withChildren) => Play();
 
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
@@ -43,7 +42,6 @@ namespace UnityEngine
             if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) m_Playing = false;
         }
 
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
 
         public struct MinMaxCurve
         {

@@ -30,9 +30,7 @@ namespace UnityEngine
     public class Material : Object
     {
         public Material(Shader shader) { this.shader = shader; }
-        public Material(Material source) { shader = source.shader; color = source.color; }
         public Shader shader { get; set; }
-        public Color color { get; set; } = Color.white;
     }
 
     public sealed class MeshFilter : Component
@@ -99,18 +97,7 @@ namespace UnityEngine
         public LightShadows shadows { get; set; }
     }
 
-    public sealed class Camera : Behaviour
-    {
-        public static Camera main
-        {
-            get
-            {
-                foreach (Camera camera in EngineCore.LiveComponents<Camera>())
-                    if (camera.enabled && camera.CompareTag("MainCamera")) return camera;
-                return null;
-            }
-        }
-    }
+    public sealed class Camera : Behaviour { }
 
     public sealed class Canvas : Behaviour { }
 

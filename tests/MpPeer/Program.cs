@@ -24,11 +24,7 @@ public static class Program
         var commands = new BlockingCollection<string>();
         new Thread(() => { for (string line; (line = Console.ReadLine()) != null;) commands.Add(line); commands.Add("quit"); }) { IsBackground = true }.Start();
 
-        ExampleWorld.Boot(seed, true);
-        ExampleWorld.LoadPlugins();
-        ExampleWorld.ShowMainMenu();
-        ExampleWorld.Run(1.5f);
-        ExampleWorld.StartLevel();
+        ExampleWorld.StartRun(seed, true);
         if (!ExampleWorld.JoinRoom(hostPort, join)) return 1;
         Say("in room actor=" + PhotonNetwork.LocalPlayer.ActorNumber);
         for (int frame = 0; frame < 60 * 180; frame++)

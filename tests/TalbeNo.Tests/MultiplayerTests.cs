@@ -3,58 +3,23 @@ using Xunit;
 
 namespace TalbeNo.Tests
 {
-    /// <summary>
-    /// A room of two processes with the forced bus. The client sends two bus copies of its own,
-    /// walks into the beam; the host kills the bus and moves on a level; both players hold up the
-    /// new bus and the client drops out; the host moves on again and reopens the room.
-    /// </summary>
-    public sealed class ForcedRoom
+    /// <summary>A room of two processes: the host, which closes the room at once (its level has no
+    /// cart, so the bus patrols), and a client; the log of each is kept.</summary>
+    public abstract class TwoPeerRoom
     {
         public readonly string Host;
         public readonly string Client;
 
-        public ForcedRoom()
+        protected TwoPeerRoom(string hostOptions)
         {
             int port = Peer.FreePort();
-            using Peer host = Peer.Host(port, "--seed 1 --talbeno-force-spawn");
+            using Peer host = Peer.Host(port, hostOptions);
             using Peer client = Peer.Client(port, "--seed 2");
             try
             {
                 host.Send("remove-cart");
                 host.Send("close");
-                host.WaitFor("MP SPAWN view=500", 20);
-                client.WaitFor("MP FX snapshot init view=500", 10);
-                client.Send("rogue stale");
-                client.Send("rogue good");
-                host.WaitFor("MP replica disabled view=2003", 5);
-
-                // The client steps in front of its copy of the bus until the host's bus sees it.
-                for (int i = 0; i < 6 && host.TryWaitFor("(player sighted)", 2) == null; i++) client.Send("face-bus 5");
-                host.WaitFor("MP HIT player view=2001", 8);
-                client.WaitFor("health 80", 5);
-                host.WaitFor("(recovered after braking)", 5);
-
-                host.Send("weapon 1 kill");
-                client.WaitFor("MP replica destroyed view=500", 5);
-                host.WaitFor("MP spawn blocked: this bus already died in the current level", 5);
-
-                host.Send("change-level");
-                host.WaitFor("MP SPAWN view=", 25);
-                host.Send("remove-cart");
-                client.WaitFor("MP attach view=", 10);
-                client.WaitFor("MP FX snapshot init", 5);
-                host.Send("grab 1 2.5");
-                client.Send("grab 1 2.5");
-                host.WaitFor("-> Carried (grabbed)", 5);
-                client.Kill();
-                host.WaitFor("MP host player left actor=2", 5);
-                host.Send("release");
-                host.WaitFor("(landed)", 8);
-
-                host.Send("change-level");
-                host.WaitFor("MP SPAWN view=", 25);
-                host.Send("open");
-                host.WaitFor("MP DESPAWN view=", 5);
+                Play(host, client);
             }
             finally
             {
@@ -62,40 +27,75 @@ namespace TalbeNo.Tests
                 Client = client.Log;
             }
         }
+
+        protected abstract void Play(Peer host, Peer client);
+    }
+
+    /// <summary>
+    /// A room of two processes with the forced bus. The client sends two bus copies of its own,
+    /// walks into the beam; the host kills the bus and moves on a level; both players hold up the
+    /// new bus and the client drops out; the host moves on again and reopens the room.
+    /// </summary>
+    public sealed class ForcedRoom : TwoPeerRoom
+    {
+        public ForcedRoom() : base("--seed 1 --talbeno-force-spawn") { }
+
+        protected override void Play(Peer host, Peer client)
+        {
+            host.WaitFor("MP SPAWN view=500", 20);
+            client.WaitFor("MP FX snapshot init view=500", 10);
+            client.Send("rogue stale");
+            client.Send("rogue good");
+            host.WaitFor("MP replica disabled view=2003", 5);
+
+            // The client steps in front of its copy of the bus until the host's bus sees it.
+            for (int i = 0; i < 6 && host.TryWaitFor("(player sighted)", 2) == null; i++) client.Send("face-bus 5");
+            host.WaitFor("MP HIT player view=2001", 8);
+            client.WaitFor("health 80", 5);
+            host.WaitFor("(recovered after braking)", 5);
+
+            host.Send("weapon 1 kill");
+            client.WaitFor("MP replica destroyed view=500", 5);
+            host.WaitFor("MP spawn blocked: this bus already died in the current level", 5);
+
+            host.Send("change-level");
+            host.WaitFor("MP SPAWN view=", 25);
+            host.Send("remove-cart");
+            client.WaitFor("MP attach view=", 10);
+            client.WaitFor("MP FX snapshot init", 5);
+            host.Send("grab 1 2.5");
+            client.Send("grab 1 2.5");
+            host.WaitFor("-> Carried (grabbed)", 5);
+            client.Kill();
+            host.WaitFor("MP host player left actor=2", 5);
+            host.Send("release");
+            host.WaitFor("(landed)", 8);
+
+            host.Send("change-level");
+            host.WaitFor("MP SPAWN view=", 25);
+            host.Send("open");
+            host.WaitFor("MP DESPAWN view=", 5);
+        }
     }
 
     /// <summary>
     /// A room of two processes without the flag, where the host's director gives the level's
     /// medium slot to the bus. Then the host goes silent for a moment, and then leaves.
     /// </summary>
-    public sealed class OrdinaryRoom
+    public sealed class OrdinaryRoom : TwoPeerRoom
     {
-        public readonly string Host;
-        public readonly string Client;
+        public OrdinaryRoom() : base("--seed " + World.BusSeed) { }
 
-        public OrdinaryRoom()
+        protected override void Play(Peer host, Peer client)
         {
-            int port = Peer.FreePort();
-            using Peer host = Peer.Host(port, "--seed " + World.BusSeed);
-            using Peer client = Peer.Client(port, "--seed 2");
-            try
-            {
-                host.Send("remove-cart");
-                host.Send("close");
-                host.WaitFor("MP ordinary SPAWN view=500", 20);
-                client.WaitFor("MP FX snapshot init view=500", 10);
-                host.WaitFor("MP session start", 10);
-                host.Send("pause 2");
-                client.WaitFor("MP FX reset reason=snapshot timeout/authority lost", 5);
-                client.WaitFor("MP FX snapshot init view=500", 5);
-                host.Send("leave");
-                client.WaitFor("MP master changed; local session reset", 5);
-            }
-            finally
-            {
-                Host = host.Log;
-                Client = client.Log;
-            }
+            host.WaitFor("MP ordinary SPAWN view=500", 20);
+            client.WaitFor("MP FX snapshot init view=500", 10);
+            host.WaitFor("MP session start", 10);
+            host.Send("pause 2");
+            client.WaitFor("MP FX reset reason=snapshot timeout/authority lost", 5);
+            client.WaitFor("MP FX snapshot init view=500", 5);
+            host.Send("leave");
+            client.WaitFor("MP master changed; local session reset", 5);
         }
     }
 

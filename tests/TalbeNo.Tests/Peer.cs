@@ -10,7 +10,7 @@ using Xunit;
 namespace TalbeNo.Tests
 {
     /// <summary>One process of a multiplayer room: the MpPeer helper, fed commands, its log kept.</summary>
-    internal sealed class Peer : IDisposable
+    public sealed class Peer : IDisposable
     {
         private readonly Process _process;
         private readonly List<string> _lines = new List<string>();
