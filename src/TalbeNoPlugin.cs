@@ -112,7 +112,8 @@ namespace TalbeNo
         private bool TakeMediumSlot(EnemyDirector director, List<EnemySetup> enemies)
         {
             LevelGenerator level = LevelGenerator.Instance;
-            if (enemies == null || enemies != director.enemiesDifficulty2 || level == null || ReferenceEquals(level, _slotLevel))
+            if (enemies == null || enemies != director.enemiesDifficulty2 || level == null || ReferenceEquals(level, _slotLevel)
+                || (SemiFunc.IsMultiplayer() && !PhotonNetwork.IsMasterClient))
                 return false;
             _slotLevel = level;
             _slotWon = UnityEngine.Random.value < MediumSlotChance;

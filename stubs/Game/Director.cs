@@ -223,7 +223,7 @@ public static class SemiFunc
             float cone = current ? 0.7f : 0.8f;
             blinding = toCamera.sqrMagnitude <= range * range && Vector3.Dot(lightTransform.forward, toCamera.normalized) >= cone;
         }
-        if (PostProcessing.Instance != null) PostProcessing.Instance.bloomBlinding = blinding;
+        if (blinding && PostProcessing.Instance != null) PostProcessing.Instance.bloomBlinding = PostProcessing.Instance.glareAsked = true;
         return blinding;
     }
 

@@ -147,8 +147,16 @@ public class PostProcessing : MonoBehaviour
     public static PostProcessing Instance;
     /// <summary>True while a light glares into the local camera.</summary>
     public bool bloomBlinding;
+    internal bool glareAsked;
 
     private void Awake() => Instance = this;
+
+    // Glare lasts for the frame in which a light asked for it.
+    private void LateUpdate()
+    {
+        bloomBlinding = glareAsked;
+        glareAsked = false;
+    }
 }
 
 public class RenderTextureMain : MonoBehaviour

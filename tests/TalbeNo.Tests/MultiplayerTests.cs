@@ -146,6 +146,7 @@ namespace TalbeNo.Tests
             Assert.Contains("MP ordinary SPAWN view=500 slot=medium level=Level - Depot", _ordinary.Host);
             Assert.Contains("MP attach view=500 role=replica", _ordinary.Client);
             Assert.DoesNotContain("MP SPAWN view=", _ordinary.Host);
+            Assert.DoesNotContain("medium enemy slot", _ordinary.Client);
         }
 
         [Fact]

@@ -117,6 +117,7 @@ namespace TalbeNo.Tests
             Assert.True(PostProcessing.Instance.bloomBlinding);
             world.RunUntilLog("(aim complete)", 1f);
             world.RunUntilLog("-> Recovering", 3f);
+            Assert.False(PostProcessing.Instance.bloomBlinding);
             world.RunUntilLog("(recovered after braking)", 3f);
             Assert.Equal(1, world.Count("HIT player damage=20"));
             Assert.Equal(80, World.Player.playerHealth.health);
