@@ -355,6 +355,8 @@ namespace TalbeNo
                 }
                 return false;
             }
+            // A networked bus hunts only: it tows no carts and follows no noises.
+            if (_networkCombatOnly) return UpdateNetworkCombat();
             if (_state == DriveState.Aim)
             {
                 UpdateAim();

@@ -133,7 +133,7 @@ namespace TalbeNo
             // Unity overloads == so a destroyed object compares equal to null while the C#
             // reference is still set; the second test catches a bus destroyed elsewhere and drops
             // the stale references before anything reads them.
-            if (_bus != null && !_bus)
+            if (!ReferenceEquals(_bus, null) && !_bus)
                 ClearBusRefs();
 
             // This check runs every frame, outside the 0.25 s poll throttle.
@@ -1148,11 +1148,11 @@ namespace TalbeNo
             _spawnSession = null;
             _earlySession = null;
             _earlyGenerator = null;
-            _localEarlySession = null;
             _lastReadyLog = null;
             _lastThrottleKey = null;
             _forceIdleLogged = false;
             SetEarlyReady("");
+            _localEarlySession = null;
             _nextSpawnAttempt = 0f;
             _nextReadyReassert = 0f;
             _nextSessionReassert = 0f;

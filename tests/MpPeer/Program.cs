@@ -1,6 +1,6 @@
 // Test helper: one peer of a multiplayer room. It plays the example's world like the example host
 // does (same boot, plug-in load, menu, level and room join) and then takes commands, one per line
-// on standard input, for the host's part that a test needs: players, weapons, grabs, level change.
+// on standard input, for the host's part that a test needs: players, carts, weapons, grabs, level change.
 using System;
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -76,6 +76,15 @@ public static class Program
                 forward.y = 0f;
                 ExampleWorld.Level.Player.transform.SetPositionAndRotation(bus.position + forward.normalized * Number(words, 1),
                     Quaternion.LookRotation(-forward));
+                break;
+            }
+            case "cart-ahead":
+            {
+                // The cart stands in front of the bus, its handle toward the bus.
+                Vector3 ahead = Bus.transform.forward;
+                ahead.y = 0f;
+                ExampleWorld.Level.Cart.transform.SetPositionAndRotation(Bus.transform.position + ahead.normalized * Number(words, 1),
+                    Quaternion.LookRotation(ahead));
                 break;
             }
             case "weapon":

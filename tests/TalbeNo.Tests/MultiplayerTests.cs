@@ -34,7 +34,8 @@ namespace TalbeNo.Tests
     /// <summary>
     /// A room of two processes with the forced bus. The client sends two bus copies of its own,
     /// walks into the beam; the host kills the bus and moves on a level; both players hold up the
-    /// new bus and the client drops out; the host moves on again and reopens the room.
+    /// new bus and the client drops out; the host moves on again, puts the cart in front of the bus
+    /// and reopens the room.
     /// </summary>
     public sealed class ForcedRoom : TwoPeerRoom
     {
@@ -73,6 +74,8 @@ namespace TalbeNo.Tests
 
             host.Send("change-level");
             host.WaitFor("MP SPAWN view=", 25);
+            // The cart stands in front of the bus, which leaves it alone in a room.
+            for (int i = 0; i < 3 && host.TryWaitFor("C.A.R.T. sighted", 2) == null; i++) host.Send("cart-ahead 4");
             host.Send("open");
             host.WaitFor("MP DESPAWN view=", 5);
         }
@@ -136,6 +139,7 @@ namespace TalbeNo.Tests
             Assert.Contains("MP SPAWN view=500 prefab=TalbeNo.MiniBus.Patrol.v3 level=Level - Depot scene=Main players=2", _forced.Host);
             Assert.Contains("MP attach view=500 role=host owner=0 mine=True observed=2", _forced.Host);
             Assert.Contains("reason=room is open", _forced.Host);
+            Assert.DoesNotContain("C.A.R.T. sighted", _forced.Host);
         }
 
         [Fact]
