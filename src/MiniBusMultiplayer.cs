@@ -22,11 +22,11 @@ namespace TalbeNo
         /// Looked up by reflection on public or non-public instance members; if the property is
         /// missing this is null and early readiness is never reported.
         /// </summary>
-        private static readonly System.Reflection.PropertyInfo LocalSetupReadyProperty =
+        private static readonly PropertyInfo LocalSetupReadyProperty =
             typeof(LevelGenerator).GetProperty("LocalSetupReady",
-                System.Reflection.BindingFlags.Instance |
-                System.Reflection.BindingFlags.Public |
-                System.Reflection.BindingFlags.NonPublic);
+                BindingFlags.Instance |
+                BindingFlags.Public |
+                BindingFlags.NonPublic);
 
         internal static MiniBusMultiplayer Current { get; private set; }
 
@@ -111,18 +111,18 @@ namespace TalbeNo
                 return true;
             // ReferenceEquals bypasses Unity's null overload, so an actually null stored generator
             // can be told apart from one that exists but has been destroyed.
-            bool storedNullOptional = ReferenceEquals(_suppressedGenerator, null);
-            bool storedDestroyedOptional = !storedNullOptional && _suppressedGenerator == null;
+            bool storedNull = ReferenceEquals(_suppressedGenerator, null);
+            bool storedDestroyed = !storedNull && _suppressedGenerator == null;
             // Any other generator means a new level: the guard disarms itself once and reports not
             // suppressed, so a bus that died in one level does not block the next.
-            if (storedNullOptional || storedDestroyedOptional ||
+            if (storedNull || storedDestroyed ||
                 !ReferenceEquals(_suppressedGenerator, generator))
             {
                 _suppressedActive = false;
                 _suppressedGenerator = null;
                 _log.LogInfo("[TalbeNo] MP death guard reset for new LevelGenerator=" + generator.GetInstanceID() +
                     " level=" + (generator.Level != null ? generator.Level.name : "?") +
-                    " storedActualNull=" + storedNullOptional + " storedDestroyed=" + storedDestroyedOptional);
+                    " storedActualNull=" + storedNull + " storedDestroyed=" + storedDestroyed);
                 return false;
             }
             return true;
@@ -194,7 +194,7 @@ namespace TalbeNo
                 _log.LogInfo("[TalbeNo] MP joined room room=" +
                     PhotonNetwork.CurrentRoom.Name +
                     " master=" + master +
-                    " protocol=" + 3);
+                    " protocol=" + MiniBusMpProtocol.Version);
             }
             else if (master != _wasMaster)
             {
@@ -360,7 +360,7 @@ namespace TalbeNo
                     continue;
                 string actorSession = null;
                 if (player.CustomProperties != null &&
-                    player.CustomProperties.TryGetValue("TalbeNo.MPEarlyReady.v1", out object value))
+                    player.CustomProperties.TryGetValue(MiniBusMpProtocol.EarlyReadyKey, out object value))
                     actorSession = value as string;
                 // A missing property reads as null and never equals a non-empty session, so
                 // players without the add-on keep this false.
@@ -418,7 +418,7 @@ namespace TalbeNo
             {
                 written = PhotonNetwork.LocalPlayer.SetCustomProperties(new ExitGames.Client.Photon.Hashtable
                 {
-                    { "TalbeNo.MPEarlyReady.v1", value }
+                    { MiniBusMpProtocol.EarlyReadyKey, value }
                 });
             }
             catch (Exception e)
@@ -441,7 +441,7 @@ namespace TalbeNo
         {
             var room = PhotonNetwork.CurrentRoom;
             if (room == null || room.CustomProperties == null ||
-                !room.CustomProperties.TryGetValue("TalbeNo.MPEarly.v1", out object value))
+                !room.CustomProperties.TryGetValue(MiniBusMpProtocol.EarlySessionKey, out object value))
                 return null;
             string text = value as string;
             // An empty string counts as no session; SetRoomSession(null) writes "" to clear it.
@@ -457,7 +457,7 @@ namespace TalbeNo
             {
                 return room.SetCustomProperties(new ExitGames.Client.Photon.Hashtable
                 {
-                    { "TalbeNo.MPEarly.v1", session ?? "" }
+                    { MiniBusMpProtocol.EarlySessionKey, session ?? "" }
                 });
             }
             catch (Exception e)
@@ -593,7 +593,7 @@ namespace TalbeNo
                 _nextReadyReassert = Time.unscaledTime + ReassertInterval;
                 _log.LogInfo("[TalbeNo] MP session start level=" + generator.Level.name +
                     " scene=" + UnityEngine.SceneManagement.SceneManager.GetActiveScene().name +
-                    " protocol=" + 3 +
+                    " protocol=" + MiniBusMpProtocol.Version +
                     " token=" + MiniBusMpProtocol.Short(session));
                 // Nulling the recorded value forces SetLocalReady to see a change and publish the
                 // new session.
@@ -694,9 +694,9 @@ namespace TalbeNo
             {
                 // A room object with group 0, carrying the session in its instantiation data.
                 obj = PhotonNetwork.InstantiateRoomObject(
-                    "TalbeNo.MiniBus.Patrol.v3",
-                    spawn.Item1,
-                    spawn.Item2,
+                    MiniBusMpProtocol.PrefabId,
+                    spawn.position,
+                    spawn.rotation,
                     0,
                     MiniBusMpProtocol.CreateInstantiationData(session));
             }
@@ -735,7 +735,7 @@ namespace TalbeNo
                 " level=" + generator.Level.name +
                 " scene=" + UnityEngine.SceneManagement.SceneManager.GetActiveScene().name +
                 " players=" + CountActivePlayers() +
-                " position=" + MiniBusTemplate.Fmt(spawn.Item1) +
+                " position=" + MiniBusTemplate.Fmt(spawn.position) +
                 " session=" + MiniBusMpProtocol.Short(session));
         }
 
@@ -756,13 +756,12 @@ namespace TalbeNo
             if (IsSuppressedFor(generator) || !EarlySessionStillReady(earlySession))
                 return false;
 
-            string session = earlySession;
             GameObject obj;
             try
             {
-                obj = PhotonNetwork.InstantiateRoomObject("TalbeNo.MiniBus.Patrol.v3",
+                obj = PhotonNetwork.InstantiateRoomObject(MiniBusMpProtocol.PrefabId,
                     position, rotation, 0,
-                    MiniBusMpProtocol.CreateInstantiationData(session));
+                    MiniBusMpProtocol.CreateInstantiationData(earlySession));
             }
             catch (Exception e)
             {
@@ -985,7 +984,7 @@ namespace TalbeNo
                 }
                 string value = null;
                 if (player.CustomProperties != null &&
-                    player.CustomProperties.TryGetValue("TalbeNo.MPReady.v3", out object stored))
+                    player.CustomProperties.TryGetValue(MiniBusMpProtocol.ReadyKey, out object stored))
                     value = stored as string;
                 if (value == session)
                     ready++;
@@ -1025,7 +1024,7 @@ namespace TalbeNo
             {
                 written = PhotonNetwork.LocalPlayer.SetCustomProperties(new ExitGames.Client.Photon.Hashtable
                 {
-                    { "TalbeNo.MPReady.v3", value }
+                    { MiniBusMpProtocol.ReadyKey, value }
                 });
             }
             catch (Exception e)
@@ -1055,7 +1054,7 @@ namespace TalbeNo
         {
             var room = PhotonNetwork.CurrentRoom;
             if (room == null || room.CustomProperties == null ||
-                !room.CustomProperties.TryGetValue("TalbeNo.MPSession.v3", out object value))
+                !room.CustomProperties.TryGetValue(MiniBusMpProtocol.SessionKey, out object value))
                 return null;
             string text = value as string;
             return string.IsNullOrEmpty(text) ? null : text;
@@ -1070,7 +1069,7 @@ namespace TalbeNo
             {
                 return room.SetCustomProperties(new ExitGames.Client.Photon.Hashtable
                 {
-                    { "TalbeNo.MPSession.v3", session ?? "" }
+                    { MiniBusMpProtocol.SessionKey, session ?? "" }
                 });
             }
             catch (Exception e)
@@ -1171,7 +1170,7 @@ namespace TalbeNo
                     if (PhotonNetwork.LocalPlayer != null && _localReadySession != null)
                         PhotonNetwork.LocalPlayer.SetCustomProperties(new ExitGames.Client.Photon.Hashtable
                         {
-                            { "TalbeNo.MPReady.v3", "" }
+                            { MiniBusMpProtocol.ReadyKey, "" }
                         });
                     if (PhotonNetwork.IsMasterClient && _hostSession != null)
                         SetRoomSession(null);
