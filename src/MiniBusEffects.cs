@@ -189,7 +189,7 @@ internal sealed class MiniBusEffects
         _headlight = headlight.gameObject.AddComponent<Light>();
         _headlight.type = LightType.Spot;
         _headlight.color = new(1f, 0.87f, 0.63f);
-        _headlight.range = DriveMaxDistance;
+        _headlight.range = 14f;
         _headlight.spotAngle = 47f;
         _headlight.innerSpotAngle = 32f;
         _headlight.shadows = LightShadows.Soft;
@@ -198,7 +198,7 @@ internal sealed class MiniBusEffects
         _frontShell = new BendPart(
             MiniBusMonster.Resolve(visual, template.FrontShellPath),
             body,
-            DriveMaxDistance,
+            14f,
             0.76f);
         _middleShell = new BendPart(
             MiniBusMonster.Resolve(visual, template.MiddleShellPath),
@@ -219,7 +219,7 @@ internal sealed class MiniBusEffects
             MiniBusMonster.Resolve(visual, template.MiddleAntennaPath),
             body,
             8f,
-            DriveVolumeMax);
+            0.4f);
         _rearAntenna = new BendPart(
             MiniBusMonster.Resolve(visual, template.RearAntennaPath),
             body,
@@ -261,7 +261,7 @@ internal sealed class MiniBusEffects
             main.playOnAwake = false;
             main.simulationSpace = ParticleSystemSimulationSpace.World;
             main.startLifetime = new(0.7f, 1.5f);
-            main.startSpeed = new(DriveVolumeMax, 0.9f);
+            main.startSpeed = new(0.4f, 0.9f);
             main.startSize = new(0.2f, 0.36f);
             main.startRotation = new(0f, Mathf.PI * 2f);
             main.startColor = new(
@@ -304,7 +304,7 @@ internal sealed class MiniBusEffects
                 1f,
                 AnimationCurve.Linear(
                     0f,
-                    DriveVolumeMax,
+                    0.4f,
                     1f,
                     1.55f));
         }
@@ -329,7 +329,7 @@ internal sealed class MiniBusEffects
                 new(0.51f, 0.45f, 0.36f, 0f),
                 new(0.24f, 0.48f),
                 new(
-                    DriveVolumeMax,
+                    0.4f,
                     1.1f),
                 new(0.13f, 0.24f),
                 0f,
@@ -371,7 +371,7 @@ internal sealed class MiniBusEffects
                 "Reverse beep",
                 _coupler.transform.localPosition),
             template.ReverseBeep != null ? template.ReverseBeep : ReverseBeepClip(),
-            DriveVolumeMax);
+            0.4f);
         _brakes.outputAudioMixerGroup = template.EngineMixer;
         _reverseBeep.outputAudioMixerGroup = template.EngineMixer;
         _heavyImpact = template.HeavyImpact;
@@ -490,7 +490,7 @@ internal sealed class MiniBusEffects
             1f,
             AnimationCurve.Linear(
                 0f,
-                ImpactVolumeMultiplier,
+                0.55f,
                 1f,
                 1.65f));
         if (material != null)

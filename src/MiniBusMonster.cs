@@ -100,7 +100,7 @@ namespace TalbeNo
                     var yawTravel = Mathf.Clamp(-turnRadians * Hub.x, -chord, chord);
                     // Repeat keeps the accumulated angle in [0, 360), so it does not grow without
                     // bound over a long patrol.
-                    _spin = Mathf.Repeat(_spin + ((travel + yawTravel) / _radius) * Mathf.Rad2Deg, 360f);
+                    _spin = Mathf.Repeat(_spin + ((travel + yawTravel) / _radius) * Mathf.Rad2Deg, MaxWheelSpinDeg);
                 }
                 var yaw = Quaternion.identity;
                 if (IsFront)
@@ -389,8 +389,8 @@ namespace TalbeNo
 
             if (Time.time >= _nextPerception)
             {
-                // Sight is sampled every 0.1 s, using DoorProbeInterval's value as the period.
-                _nextPerception = Time.time + DoorProbeInterval;
+                // Sight is sampled every 0.1 s.
+                _nextPerception = Time.time + 0.1f;
                 if (Time.time >= _nextAttack && TryFindVisibleTarget(out var target, out var point))
                 {
                     StartAim(target, point);
@@ -428,7 +428,7 @@ namespace TalbeNo
             if (!_agent.isOnNavMesh) return true;
             if (Time.time >= _nextPerception)
             {
-                _nextPerception = Time.time + DoorProbeInterval;
+                _nextPerception = Time.time + 0.1f;
                 if (Time.time >= _nextAttack && TryFindVisibleTarget(out var target, out var point))
                 {
                     StartAim(target, point);
@@ -535,7 +535,7 @@ namespace TalbeNo
             if (_knockoverPush.sqrMagnitude > 0f)
             {
                 _rigidbody.WakeUp();
-                _rigidbody.position += Vector3.up * DoorProbeInterval;
+                _rigidbody.position += Vector3.up * 0.1f;
                 _rigidbody.linearVelocity = _knockoverPush * 1.75f + Vector3.up * 2.3f;
                 _rigidbody.angularVelocity = Vector3.Cross(Vector3.up, _knockoverPush) * 5.5f;
                 _knockoverPush = Vector3.zero;
@@ -543,10 +543,10 @@ namespace TalbeNo
             float elapsed = Time.time - _landingStarted;
             Vector3 position = _rigidbody.position;
             // A knocked-over bus waits 0.9 s before looking for floor; a dropped one waits 0.18 s.
-            float settleDelay = _knockedOver ? TowPauseGap : 0.18f;
+            float settleDelay = _knockedOver ? 0.9f : 0.18f;
             if (elapsed < settleDelay) return;
             // A knocked-over bus looks up to 0.95 m down for floor; a dropped bus only 0.2 m.
-            if (TryFloor(position, _knockedOver ? CartStageOffset : FrontAxleTolerance, out float floorHeight))
+            if (TryFloor(position, _knockedOver ? 0.95f : 0.2f, out float floorHeight))
             {
                 // Landing settles once vertical speed is near zero. A knocked-over bus still
                 // moving after 2.5 s is accepted anyway.
@@ -793,7 +793,7 @@ namespace TalbeNo
             _chargeHits.Clear();
             _chargeDirection = transform.forward;
             AimAt(point);
-            _effects.SetHeadlights(GlareStartTime);
+            _effects.SetHeadlights(0.3f);
             NetworkRev();
             SetState(DriveState.Aim, "player sighted");
         }
@@ -815,7 +815,7 @@ namespace TalbeNo
             }
             _aimElapsed += Time.deltaTime;
             // Headlight strength ramps from 0.3 to 1 over the flash time; at 0.285 s it is 0.65.
-            _effects.SetHeadlights(Mathf.Lerp(GlareStartTime, 1f, _aimElapsed / FlashTime));
+            _effects.SetHeadlights(Mathf.Lerp(0.3f, 1f, _aimElapsed / FlashTime));
             // The flash stagger happens once, at 0.57 s, and only if the player is still in sight.
             if (!_flashHitPlayer && _aimElapsed >= FlashTime &&
                 CanSeePlayer(_attackTarget, out Vector3 flashPoint))
@@ -925,7 +925,7 @@ namespace TalbeNo
                 if (_networkReplica) RecoverFromCharge("replica charge ignored");
                 else if (CartBody(obstacle) != null)
                 {
-                    PushCart(obstacle, _chargeDirection, 2.5f, TowResumeGap);
+                    PushCart(obstacle, _chargeDirection, 2.5f, 0.65f);
                     NetworkImpact(contact, false);
                     RecoverFromCharge("charge stopped by C.A.R.T.");
                 }
@@ -1143,7 +1143,7 @@ namespace TalbeNo
             // The cart being approached is left alone, so the approach does not shove its own
             // target.
             if (_state != DriveState.ApproachCart || CartBody(blocker.collider) != _cart)
-                PushCart(blocker.collider, direction, ReverseSpeed);
+                PushCart(blocker.collider, direction, 1.15f);
         }
 
         /// <summary>
@@ -1204,14 +1204,14 @@ namespace TalbeNo
             blocker = default;
             var halfSize = _bodyCollider.size * 0.5f;
             // The sides are trimmed by 4 cm, and each half extent is kept at no less than 0.1 m.
-            halfSize.x = Mathf.Max(DoorProbeInterval, halfSize.x - 0.04f);
-            halfSize.y = Mathf.Max(DoorProbeInterval, halfSize.y - 0.14f);   // Leave the terrain contact unchanged.
+            halfSize.x = Mathf.Max(0.1f, halfSize.x - 0.04f);
+            halfSize.y = Mathf.Max(0.1f, halfSize.y - 0.14f);   // Leave the terrain contact unchanged.
             var center = position + transform.rotation * _bodyCollider.center;
             int mask = cartsOnly ? CartQueryMask : WallMask | CartQueryMask;
             // The cast runs 4 cm past the request, and each hit is then backed off by 4 cm,
             // keeping that skin between hull and obstacle.
             int count = Physics.BoxCastNonAlloc(center, halfSize, direction, _worldHits,
-                transform.rotation, distance + 0.04f, mask, QueryTriggerInteraction.Ignore);
+                transform.rotation, distance + CollisionSkin, mask, QueryTriggerInteraction.Ignore);
             float allowed = distance;
             for (int i = 0; i < count; i++)
             {
@@ -1233,7 +1233,7 @@ namespace TalbeNo
                 // Floors and ramps (normal more than 0.55 up) and surfaces not facing against the
                 // travel do not limit movement.
                 if (Mathf.Abs(normal.y) > 0.55f || Vector3.Dot(normal, direction) > -0.12f) continue;
-                float clear = Mathf.Max(0f, hit.distance - 0.04f);
+                float clear = Mathf.Max(0f, hit.distance - CollisionSkin);
                 if (clear < allowed) { allowed = clear; blocker = hit; }
             }
             return allowed;
@@ -1244,8 +1244,8 @@ namespace TalbeNo
             grounded = next;
             // Floor is needed both under the centre and half a hull length ahead, within a 0.65 m
             // drop, so the bus stops before its nose passes an edge.
-            if (!TryFloor(next + direction * (_bodyCollider.size.z * 0.5f), TowResumeGap, out _) ||
-                !TryFloor(next, TowResumeGap, out float centerHeight)) return false;
+            if (!TryFloor(next + direction * (_bodyCollider.size.z * 0.5f), 0.65f, out _) ||
+                !TryFloor(next, 0.65f, out float centerHeight)) return false;
             grounded.y = centerHeight;
             return true;
         }
@@ -1445,14 +1445,14 @@ namespace TalbeNo
                 _log.LogWarning("[TalbeNo] orb spawn skipped: AssetManager.enemyValuableMedium is unavailable");
                 return;
             }
-            var position = transform.position + Vector3.up * TowResumeGap;
+            var position = transform.position + Vector3.up * 0.65f;
             // Tries the navmesh near the wreck, then the last driven point, then the spawn, each
             // within 1.6 m, and places the orb 0.65 m above the floor found. Multiplayer without
             // navmesh keeps the default 0.65 m above the wreck; single player skips the orb.
-            if (NavMesh.SamplePosition(transform.position, out var floor, BrakeRecovery, NavMesh.AllAreas) ||
-                NavMesh.SamplePosition(_lastDrivenPosition, out floor, BrakeRecovery, NavMesh.AllAreas) ||
-                NavMesh.SamplePosition(_spawnPosition, out floor, BrakeRecovery, NavMesh.AllAreas))
-                position = floor.position + Vector3.up * TowResumeGap;   // Clear the vehicle's physics box.
+            if (NavMesh.SamplePosition(transform.position, out var floor, 1.6f, NavMesh.AllAreas) ||
+                NavMesh.SamplePosition(_lastDrivenPosition, out floor, 1.6f, NavMesh.AllAreas) ||
+                NavMesh.SamplePosition(_spawnPosition, out floor, 1.6f, NavMesh.AllAreas))
+                position = floor.position + Vector3.up * 0.65f;   // Clear the vehicle's physics box.
             else if (!SemiFunc.IsMultiplayer())
             {
                 _log.LogWarning("[TalbeNo] orb spawn skipped in SP: no NavMesh fallback");
@@ -1498,7 +1498,7 @@ namespace TalbeNo
             float soundDistance = Vector3.Distance(position, transform.position);
             // Ignored: noises with a radius under 3, closer than 1.6 m, out of range, or within 2
             // m of the target already being investigated.
-            if (radius < 3f || soundDistance < BrakeRecovery || soundDistance > preferred ||
+            if (radius < 3f || soundDistance < 1.6f || soundDistance > preferred ||
                 (_state == DriveState.Investigate && (position - _investigateTarget).sqrMagnitude < 4f) ||
                 !NavMesh.SamplePosition(position, out var target, 2f, NavMesh.AllAreas)) return;
             var path = new NavMeshPath();
@@ -1511,7 +1511,7 @@ namespace TalbeNo
             _investigateUntil = Time.time + InvestigationTravelTime;
             _scanStarted = 0f;
             // Further noises are ignored for 0.8 s.
-            _nextNoise = Time.time + DoorProbeInterval * 8f;
+            _nextNoise = Time.time + 0.8f;
             // Inspect a noise with the lights rather than a replayed drive rev.
             _effects.SetHeadlights(0.38f);
             SetState(DriveState.Investigate, "heard a loud noise");
@@ -1580,11 +1580,9 @@ namespace TalbeNo
 
             var agent = root.AddComponent<NavMeshAgent>();
             agent.radius = 0.55f;
-            agent.height = BrakeRecovery;
+            agent.height = 1.6f;
             agent.speed = PatrolSpeed;
-            // Acceleration and height reuse the values of ChargeDistance and BrakeRecovery: 12 and
-            // 1.6.
-            agent.acceleration = ChargeDistance;
+            agent.acceleration = 12f;
             // Agent rotation is off. The hull turns through UpdateChassis at a capped rate.
             agent.angularSpeed = 0f;
             agent.stoppingDistance = 0.4f;
@@ -1863,7 +1861,7 @@ namespace TalbeNo
             {
                 // Every 1.5 s the position is compared with the last anchor. Less than 0.2 m of
                 // movement counts as arrival, so a new target gets picked.
-                if (Vector3.Distance(_stuckAnchor, transform.position) < FrontAxleTolerance) atDestination = true;
+                if (Vector3.Distance(_stuckAnchor, transform.position) < 0.2f) atDestination = true;
                 _stuckAnchor = transform.position;
                 _stuckTimer = 0f;
             }
@@ -1986,7 +1984,7 @@ namespace TalbeNo
                 turning = Vector3.Dot(Vector3.Cross(panel.bounds.center - pivot, travel), axis);
             // Below 0.1, even measured from the centre, the push runs along the hinge and is
             // skipped.
-            if (Mathf.Abs(turning) < DoorProbeInterval) return;
+            if (Mathf.Abs(turning) < 0.1f) return;
             _pushedDoors.Add(door);
             var swing = axis * Mathf.Sign(turning);
             // Tops angular speed about the swing axis up to 4.5 rad/s. A door already swinging
@@ -2074,7 +2072,7 @@ namespace TalbeNo
 
             float best = float.PositiveInfinity;
             var halfSize = new Vector3(bodySize.x * 0.5f + 0.12f, Mathf.Max(0.5f, bodySize.y) * 0.45f,
-                bodySize.z * 0.5f + DoorProbeInterval);
+                bodySize.z * 0.5f + 0.1f);
             var startNodes = new HashSet<LevelPoint>(SemiFunc.LevelPointsGetInStartRoom());
             foreach (var node in generator.LevelPathPoints)
             {
@@ -2087,7 +2085,7 @@ namespace TalbeNo
                 float distance = toBus.magnitude;
                 // The best node is the one whose distance is nearest 25 m, and never under 12 m.
                 float distanceNeed = Mathf.Abs(distance - 25f);
-                if (distance < ChargeDistance || distanceNeed >= best) continue;
+                if (distance < 12f || distanceNeed >= best) continue;
 
                 var center = floor + Vector3.up * (halfSize.y + 0.12f);
                 // Nodes in front of the player (within about 57°) with a clear line from eye
@@ -2102,7 +2100,7 @@ namespace TalbeNo
                     var forward = rotation * Vector3.forward;
                     // NavMesh.Raycast returns true when the line meets a navmesh edge, so each
                     // negated call below means a clear line.
-                    var side = rotation * Vector3.right * (halfSize.x + FrontAxleTolerance);
+                    var side = rotation * Vector3.right * (halfSize.x + 0.2f);
                     // The pose needs free space and navmesh on both sides and along one direction.
                     if (!Physics.CheckBox(center, halfSize, rotation, WallMask | CartQueryMask,
                             QueryTriggerInteraction.Ignore) &&
@@ -2224,8 +2222,8 @@ namespace TalbeNo
             {
                 agent = root.GetComponent<NavMeshAgent>();
                 if (agent == null) agent = root.AddComponent<NavMeshAgent>();
-                agent.radius = 0.55f; agent.height = BrakeRecovery; agent.speed = PatrolSpeed;
-                agent.acceleration = ChargeDistance;
+                agent.radius = 0.55f; agent.height = 1.6f; agent.speed = PatrolSpeed;
+                agent.acceleration = 12f;
                 agent.angularSpeed = 0f;
                 agent.stoppingDistance = 0.4f; agent.autoBraking = true; agent.autoRepath = true;
                 agent.updateRotation = false;
@@ -2309,7 +2307,7 @@ namespace TalbeNo
             // replays it.
             MiniBusNetworkSnapshot snapshot = new MiniBusNetworkSnapshot
             {
-                Version = 3,
+                Version = MiniBusMpProtocol.Version,
                 Sequence = sequence,
                 Phase = phase,
                 Flags = _effects != null && _effects.IsSmoke ? (byte)1 : (byte)0,
@@ -2437,7 +2435,7 @@ namespace TalbeNo
             if (_remotePhase == DriveState.Aim)
             {
                 _effects.AimHeadlight(_remoteHeadlightTarget);
-                _effects.SetHeadlights(Mathf.Lerp(GlareStartTime, 1f, _remoteAimElapsed / FlashTime));
+                _effects.SetHeadlights(Mathf.Lerp(0.3f, 1f, _remoteAimElapsed / FlashTime));
                 UpdateNetworkGlare(_remotePhase, _remoteAimElapsed, _remoteHeadlightTarget);
             }
             else
@@ -2561,9 +2559,8 @@ namespace TalbeNo
             if (Time.time < _nextCartScan) return false;
             _nextCartScan = Time.time + 0.75f;
             var carts = FindObjectsByType<PhysGrabCart>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
-            // 100 is 10 m squared, the cart sight range, and it then tracks the best distance so
-            // far.
-            float best = 100f;
+            // Starts at the cart sight range squared, then tracks the best distance so far.
+            float best = CartSightRange * CartSightRange;
             CartApproach plan = default;
             var local = LocalPlayer();
             foreach (var cart in carts)
@@ -2665,7 +2662,7 @@ namespace TalbeNo
             var checkSize = _bodyCollider.size * 0.5f;
             checkSize.y -= 0.14f;
             // Half length is scaled by 0.65, and the half height is trimmed by 0.14.
-            checkSize.z *= TowResumeGap;
+            checkSize.z *= 0.65f;
             for (int i = 1; i < corners.Length; i++)
             {
                 var piece = Flat(corners[i] - corners[i - 1]);
@@ -2882,7 +2879,7 @@ namespace TalbeNo
             _cartGrab.EnemyInteractTimeSet();
             if (_cart.physMaterialSlippery != null) _cartGrab.OverrideMaterial(_cart.physMaterialSlippery, 0.1f);
             // The gain is 4.8 rad/s per radian of error, so a 10° error asks for about 0.84 rad/s.
-            float targetYaw = Mathf.Clamp(rawAngle * Mathf.Deg2Rad * 4.8f, -3.4f, 3.4f);
+            float targetYaw = Mathf.Clamp(rawAngle * Mathf.Deg2Rad * 4.8f, -CartTurnSpeed, CartTurnSpeed);
             var torque = rigidbody.angularVelocity;
             torque.y = Mathf.MoveTowards(torque.y, targetYaw, CartTurnAcceleration * Time.fixedDeltaTime);
             rigidbody.angularVelocity = torque;
@@ -2931,8 +2928,8 @@ namespace TalbeNo
                 AttachCart();
                 return;
             }
-            // 1.15 m/s, the value of ReverseSpeed, and never past the dock.
-            float requested = Mathf.Min(gap, 1.15f * Time.fixedDeltaTime);
+            // 1.15 m/s, and never past the dock.
+            float requested = Mathf.Min(gap, ReverseSpeed * Time.fixedDeltaTime);
             var travel = -transform.forward;
             float allowed = ClearDistance(transform.position, travel, requested, out RaycastHit blocker, false);
             // Any shortening by a blocker aborts this stage.
@@ -3138,7 +3135,7 @@ namespace TalbeNo
                 var corners = candidatePath.corners;
                 // Routes shorter than 10 m are refused. The first leg must point along the handle
                 // direction unless it is 1.2 m or shorter.
-                if (corners.Length < 2 || PathLength(corners) < 10f ||
+                if (corners.Length < 2 || PathLength(corners) < MinTowRouteLength ||
                     (!StartsForward(corners, cartOutward) && Flat(corners[1] - corners[0]).magnitude > 1.2f)) continue;
                 bool relaxedRoute = false;
                 if (!RouteFitsCart(corners, clearWidth, clearHeight))
@@ -3313,7 +3310,7 @@ namespace TalbeNo
                 else if (trail && gap <= TowResumeGap) { trail = false; _log?.LogInfo($"[TalbeNo] TOW traction resume gap=" + gap.ToString("F2") + "m"); }
                 _towTractionPaused = trail;
                 // Throttle back as the gap opens.
-                _agent.speed = Mathf.Lerp(TowSpeed, 0.35f, Mathf.InverseLerp(0.25f, TowPauseGap, gap));
+                _agent.speed = Mathf.Lerp(TowSpeed, TowCatchUpSpeed, Mathf.InverseLerp(0.25f, TowPauseGap, gap));
                 _agent.isStopped = trail;
             }
             // The cart must move 0.22 m every 4 s. A stall tries a reroute first.
@@ -3432,10 +3429,10 @@ namespace TalbeNo
                 foreach (float angle in LocalTowAngles)
                 {
                     var direction = Quaternion.Euler(0f, angle, 0f) * away;
-                    // The end must be at least 2.2 m (PatrolSpeed's value) farther from the cart
-                    // than the bus is now, and the route must start away from it.
+                    // The end must be at least 2.2 m farther from the cart than the bus is now, and
+                    // the route must start away from it.
                     if (!NavMesh.SamplePosition(busPosition + direction * distance, out NavMeshHit hit, 0.45f, NavMesh.AllAreas) ||
-                        Flat(hit.position - cartPosition).magnitude < startDistance + PatrolSpeed ||
+                        Flat(hit.position - cartPosition).magnitude < startDistance + 2.2f ||
                         !_agent.CalculatePath(hit.position, path) || path.status != NavMeshPathStatus.PathComplete ||
                         !StartsForward(path.corners, away)) continue;
                     return path;
@@ -3458,7 +3455,7 @@ namespace TalbeNo
             var ball = transform.TransformPoint(_hitch.connectedAnchor);
             // The heading target runs from the cart to a point 0.9 m ahead of the ball, so the
             // cart trails the hull.
-            var tail = Flat(ball + transform.forward * TowPauseGap - rigidbody.position).normalized;
+            var tail = Flat(ball + transform.forward * 0.9f - rigidbody.position).normalized;
             // Bias steering a little toward the planned path without letting the bus heading
             // override the hitch. At a corner the cart is pulled by its tether, not forced yaw.
             var cartForward = CartForward(_cart, _cartHandle);
