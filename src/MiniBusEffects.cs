@@ -415,10 +415,10 @@ internal sealed class MiniBusEffects
         if (filter == null || filter.sharedMesh == null)
             return Quaternion.AngleAxis(110f, Vector3.right);
         // World-space centre of the mesh bounds at rest pose.
-        var localCenter = filter.transform.TransformPoint(filter.sharedMesh.bounds.center);
+        var worldCenter = filter.transform.TransformPoint(filter.sharedMesh.bounds.center);
         var parent = panel.parent;
         var radial = Vector3.ProjectOnPlane(
-            parent.InverseTransformVector(localCenter - panel.position),
+            parent.InverseTransformVector(worldCenter - panel.position),
             Vector3.right);
         var closedDown = Vector3.ProjectOnPlane(
             parent.InverseTransformVector(-body.up),

@@ -696,7 +696,7 @@ namespace TalbeNo
 
         private bool UpdateGrab()
         {
-            bool heldByLocalPlayer = false;
+            bool strongEnoughToCarry = false;
             float pullForce = 0f;
             float grabCapacity = 0f;
             foreach (var grabber in _grab.playerGrabbing)
@@ -711,14 +711,13 @@ namespace TalbeNo
                 // while two such grabbers give 30.
                 pullForce += Mathf.Min(distance * 10f, grabber.forceMax) * gripStrength;
             }
-            // True when the combined capacity of all grabbers reaches 21, not only the local
-            // player's.
-            heldByLocalPlayer = grabCapacity >= TrudgeGrabForce;
+            // True when the combined capacity of all grabbers reaches 21.
+            strongEnoughToCarry = grabCapacity >= TrudgeGrabForce;
             if (_state == DriveState.Carried)
             {
                 // Carrying continues while the combined capacity stays at 21 or more. Falling
                 // below that releases the bus into Landing.
-                if (heldByLocalPlayer) return true;
+                if (strongEnoughToCarry) return true;
                 _landingStarted = Time.time;
                 SetState(DriveState.Landing, "released");
                 return false;
@@ -1808,8 +1807,8 @@ namespace TalbeNo
                            _state != DriveState.Stunned && _state != DriveState.Dead;
             // Speed in m/s. It is zero when not driving or after a teleport, and its sign comes
             // from motion along the hull's forward axis.
-            float speedRatio = speed < 1.5f && driving ? speed / Mathf.Max(Time.deltaTime, 0.001f) : 0f;
-            _effects.UpdateBody(speedRatio * (longitudinal < 0f ? -1f : 1f),
+            float drivingSpeed = speed < 1.5f && driving ? speed / Mathf.Max(Time.deltaTime, 0.001f) : 0f;
+            _effects.UpdateBody(drivingSpeed * (longitudinal < 0f ? -1f : 1f),
                 driving ? _steer : 0f, MaxRollDeg, driving,
                 driving && _state == DriveState.Charge && _chargeSpeed < 6.5f,
                 _repairUntil - Time.time);
@@ -2860,12 +2859,12 @@ namespace TalbeNo
 
             // Measure progress in the C.A.R.T.'s own yaw, not the bus's body axis. This
             // separates "the bus is moving around" from "the handle is not turning".
-            float carYaw = _cart.transform.eulerAngles.y;
+            float cartYaw = _cart.transform.eulerAngles.y;
             // Progress is a 4° change in the cart's yaw. After 0.85 s without it, and with the
             // error still above 15°, the other direction is tried once.
-            if (Mathf.Abs(Mathf.DeltaAngle(_cartLastYaw, carYaw)) >= 4f)
+            if (Mathf.Abs(Mathf.DeltaAngle(_cartLastYaw, cartYaw)) >= 4f)
             {
-                _cartLastYaw = carYaw;
+                _cartLastYaw = cartYaw;
                 _cartLastTurnProgress = Time.time;
             }
             else if (!_cartTriedOtherTurn && Mathf.Abs(error) > 15f && Time.time > _cartLastTurnProgress + 0.85f)

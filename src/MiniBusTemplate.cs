@@ -496,7 +496,7 @@ namespace TalbeNo
                         // skipped.
                         stats[2]++;
                     }
-                    else if (!here || !((MeshRenderer)renderer).enabled || !renderer.gameObject.activeSelf)
+                    else if (!here || !renderer.enabled || !renderer.gameObject.activeSelf)
                     {
                         stats[3]++;
                     }
@@ -748,13 +748,13 @@ namespace TalbeNo
                     }
                     else
                     {
-                        Vector3 srcAxis = Vector3.zero;
-                        srcAxis[axis] = 1f;
+                        Vector3 rootAxis = Vector3.zero;
+                        rootAxis[axis] = 1f;
                         // The inverse of RelMatrix maps root space into the wheel node's local
                         // space, where the spin axis is stored. A degenerate matrix normalizes to
                         // zero, and the check below rejects that case.
-                        Vector3 containerAxis = child.RelMatrix.inverse.MultiplyVector(srcAxis).normalized;
-                        if (containerAxis.sqrMagnitude < 0.5f)
+                        Vector3 localAxis = child.RelMatrix.inverse.MultiplyVector(rootAxis).normalized;
+                        if (localAxis.sqrMagnitude < 0.5f)
                         {
                             stats[1]++;
                         }
@@ -762,7 +762,7 @@ namespace TalbeNo
                         {
                             // The radius is in template units after scaling; the path is copied
                             // because the list is reused.
-                            wheels.Add(new WheelInfo { Path = path.ToArray(), Axis = containerAxis, Radius = 0.5f * Mathf.Max(rAxis, fAxis) * scale });
+                            wheels.Add(new WheelInfo { Path = path.ToArray(), Axis = localAxis, Radius = 0.5f * Mathf.Max(rAxis, fAxis) * scale });
                         }
                     }
                 }
