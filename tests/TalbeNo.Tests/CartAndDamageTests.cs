@@ -6,7 +6,7 @@ using Xunit;
 
 namespace TalbeNo.Tests
 {
-    /// <summary>Jobs 9 to 12: cart towing, carrying, engine damage and death.</summary>
+    /// <summary>Cart towing, carrying, engine damage and death.</summary>
     public class CartAndDamageTests
     {
         private static PhysGrabber Grabber => World.Player.GetComponentInChildren<PhysGrabber>();
@@ -171,7 +171,7 @@ namespace TalbeNo.Tests
         public void ThrownObjectsDamageTheEngineOnlyWhenFast(float speed, bool hits)
         {
             using var world = new World();
-            GameObject bus = world.StartLevelWithBus();
+            world.StartLevelWithBus();
             World.RemoveCart();
             World.PlaceBus(new Vector3(0f, 0f, 15f), 90f);
             world.Run(0.05f);
@@ -188,7 +188,7 @@ namespace TalbeNo.Tests
         public void KillFlagDestroysTheEngineDropsOneOrbAndRemovesTheBus()
         {
             using var world = new World();
-            GameObject bus = world.StartLevelWithBus();
+            world.StartLevelWithBus();
             Weapon(1, kill: true);
             world.RunUntilLog("-> Dead (engine destroyed)", 0.2f);
             Assert.Contains("engine hit damage=120 hp=0", world.Log);

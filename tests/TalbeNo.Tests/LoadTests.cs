@@ -6,7 +6,7 @@ using Xunit;
 
 namespace TalbeNo.Tests
 {
-    /// <summary>Jobs 1 and 2: the mod loader starts the plug-in; the menu truck becomes the template.</summary>
+    /// <summary>The mod loader starts the plug-in; the menu truck becomes the template.</summary>
     public class LoadTests
     {
         private static GameObject Template() =>

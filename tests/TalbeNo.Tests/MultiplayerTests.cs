@@ -102,7 +102,7 @@ namespace TalbeNo.Tests
         }
     }
 
-    /// <summary>Jobs 13 to 20, each read from the logs of the two rooms.</summary>
+    /// <summary>The multiplayer behaviour, each part read from the logs of the two rooms.</summary>
     public class MultiplayerTests : IClassFixture<ForcedRoom>, IClassFixture<OrdinaryRoom>
     {
         private readonly ForcedRoom _forced;

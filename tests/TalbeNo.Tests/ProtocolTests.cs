@@ -7,7 +7,7 @@ using Xunit;
 
 namespace TalbeNo.Tests
 {
-    /// <summary>The rules the multiplayer jobs rest on: tokens, instantiation data, snapshots, the pool.</summary>
+    /// <summary>The rules multiplayer rests on: tokens, instantiation data, snapshots, the pool.</summary>
     public class ProtocolTests
     {
         [Theory]

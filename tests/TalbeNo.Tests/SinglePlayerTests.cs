@@ -6,7 +6,7 @@ using Xunit;
 
 namespace TalbeNo.Tests
 {
-    /// <summary>Jobs 3 to 8 in a single-player level of the example's world.</summary>
+    /// <summary>The bus in a single-player level of the example's world.</summary>
     public class SinglePlayerTests
     {
         private static T Part<T>(string name) where T : Component =>
