@@ -28,8 +28,8 @@ namespace Photon.Pun
             }
             var position = (Vector3)stream.ReceiveNext();
             var rotation = (Quaternion)stream.ReceiveNext();
-            float force = (float)stream.ReceiveNext();
-            if (force > 0f) _kinematicUntil = Mathf.Max(_kinematicUntil, Time.time + force);
+            float seconds = (float)stream.ReceiveNext();
+            if (seconds > 0f) _kinematicUntil = Mathf.Max(_kinematicUntil, Time.time + seconds);
             // A disabled view still reads its values, so the stream stays aligned for the next component.
             if (!enabled) return;
             transform.SetPositionAndRotation(position, rotation);

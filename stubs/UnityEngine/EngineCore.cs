@@ -281,8 +281,7 @@ namespace UnityEngine
             foreach (GameObject g in subtree)
                 foreach (Component c in g.m_Components)
                     c.m_Destroyed = true;
-            Transform parent = go.m_Transform.m_Parent;
-            parent?.m_Children.Remove(go.m_Transform);
+            go.m_Transform.m_Parent?.m_Children.Remove(go.m_Transform);
             go.m_Transform.m_Parent = null;
             foreach (GameObject g in subtree) g.m_Destroyed = true;
         }
@@ -413,8 +412,7 @@ namespace UnityEngine
                 }
                 else t.SetParent(parent, false);
             }
-            bool active = srcRoot.m_ActiveSelf;
-            if (active) dstRoot.SetActive(true);
+            if (srcRoot.m_ActiveSelf) dstRoot.SetActive(true);
             return map.TryGetValue(original, out object result) ? (Object)result : dstRoot;
         }
 

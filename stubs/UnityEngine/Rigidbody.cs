@@ -153,8 +153,7 @@ namespace UnityEngine
 
         internal void ApplyConstraints()
         {
-            RigidbodyConstraints c = m_Constraints;
-            if (c == RigidbodyConstraints.None) return;
+            if (m_Constraints == RigidbodyConstraints.None) return;
             m_Velocity = FreezeMask(m_Velocity, RigidbodyConstraints.FreezePositionX);
             m_AngularVelocity = FreezeMask(m_AngularVelocity, RigidbodyConstraints.FreezeRotationX);
         }
