@@ -983,13 +983,13 @@ namespace TalbeNo
                 return;
             }
             if (!SemiFunc.IsMasterClient()) return;
-            var body2 = _bodyCollider.size * 0.5f;
-            var origin2 = transform.TransformPoint(_bodyCollider.center);
-            var nose2 = origin2 + _chargeDirection * (body2.z + step);
-            var span2 = origin2 + _chargeDirection * (step * 0.5f);
-            body2.z += step * 0.5f;
-            var nose3 = _bodyCollider.size * 0.5f;
-            nose3.z = 0.25f;
+            var sweepHalf = _bodyCollider.size * 0.5f;
+            var hullCenter = transform.TransformPoint(_bodyCollider.center);
+            var front = hullCenter + _chargeDirection * (sweepHalf.z + step);
+            var sweepCenter = hullCenter + _chargeDirection * (step * 0.5f);
+            sweepHalf.z += step * 0.5f;
+            var slab = _bodyCollider.size * 0.5f;
+            slab.z = 0.25f;
             var players = SemiFunc.PlayerGetList();
             if (players == null) return;
             for (int i = 0; i < players.Count; i++)
@@ -998,17 +998,17 @@ namespace TalbeNo
                 // Each player is hit at most once per charge. _chargeHits is cleared when aiming
                 // and when charging starts.
                 if (!IsActiveTarget(candidate) || _chargeHits.Contains(candidate)) continue;
-                bool blocked = PlayerOverlapsCharge(candidate, span2, body2);
-                // nose3 holds the half extents of the slab ahead of the nose: hull width and
+                bool blocked = PlayerOverlapsCharge(candidate, sweepCenter, sweepHalf);
+                // slab holds the half extents of the box ahead of the nose: hull width and
                 // height, 0.25 m deep.
-                if (!blocked && !PlayerOverlapsCharge(candidate, nose2 + _chargeDirection * nose3.z, nose3)) continue;
+                if (!blocked && !PlayerOverlapsCharge(candidate, front + _chargeDirection * slab.z, slab)) continue;
                 var point = NetworkPlayerPoint(candidate);
                 if (blocked)
                 {
                     // A prop between the vehicle and the target absorbs the hit.
                     if (!HasBodyCover(candidate)) continue;
                 }
-                else if (!HasLineOfSight(nose2, point, candidate.transform, candidate)) continue;
+                else if (!HasLineOfSight(front, point, candidate.transform, candidate)) continue;
                 _chargeHits.Add(candidate);
                 ApplyNetworkChargeHit(candidate, point);
             }
