@@ -2441,9 +2441,9 @@ namespace TalbeNo
             {
                 // Replicas infer headlight strength from the phase: full during charge and
                 // braking, 0.38 while investigating.
-                float drive = _remotePhase == DriveState.Charge || _remotePhase == DriveState.Braking ? 1f :
+                float headlight = _remotePhase == DriveState.Charge || _remotePhase == DriveState.Braking ? 1f :
                     (_remotePhase == DriveState.Investigate ? 0.38f : 0f);
-                _effects.SetHeadlights(drive);
+                _effects.SetHeadlights(headlight);
                 _effects.StopHeadlightGlare();
             }
             _effects.SetSmoke(_remoteSmoke);
